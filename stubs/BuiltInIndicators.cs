@@ -10,11 +10,15 @@ namespace NinjaTrader.NinjaScript.Indicators
     public abstract class BuiltInIndicator
     {
         protected readonly Indicator Owner;
+        protected readonly Series<double> Input;
+        protected readonly int Period;
         private readonly List<double> values = new List<double>();
 
-        protected BuiltInIndicator(Indicator owner)
+        protected BuiltInIndicator(Indicator owner, Series<double> input, int period)
         {
             Owner = owner;
+            Input = input;
+            Period = period;
         }
 
         public double this[int barsAgo]
@@ -35,11 +39,11 @@ namespace NinjaTrader.NinjaScript.Indicators
         protected double Previous(int bar) => values[bar - 1];
 
         /// <summary>
-        /// Wilder's smoothing over period bars, as a plain running mean while fewer bars exist.
+        /// Wilder's smoothing over Period bars, as a plain running mean while fewer bars exist.
         /// </summary>
-        protected static double Smooth(double previous, double input, int bar, int period)
+        protected double Smooth(double previous, double input, int bar)
         {
-            return previous + (input - previous) / Math.Min(bar + 1, period);
+            return previous + (input - previous) / Math.Min(bar + 1, Period);
         }
 
         protected double TrueRange(int bar)
@@ -57,16 +61,13 @@ namespace NinjaTrader.NinjaScript.Indicators
     /// </summary>
     public class ATR : BuiltInIndicator
     {
-        private readonly int period;
-
-        internal ATR(Indicator owner, int period) : base(owner)
+        internal ATR(Indicator owner, int period) : base(owner, owner.Close, period)
         {
-            this.period = period;
         }
 
         protected override double Compute(int bar)
         {
-            return Smooth(bar == 0 ? 0 : Previous(bar), TrueRange(bar), bar, period);
+            return Smooth(bar == 0 ? 0 : Previous(bar), TrueRange(bar), bar);
         }
     }
 
@@ -75,12 +76,10 @@ namespace NinjaTrader.NinjaScript.Indicators
     /// </summary>
     public class ADX : BuiltInIndicator
     {
-        private readonly int period;
         private double trueRange, plusMove, minusMove;
 
-        internal ADX(Indicator owner, int period) : base(owner)
+        internal ADX(Indicator owner, int period) : base(owner, owner.Close, period)
         {
-            this.period = period;
         }
 
         protected override double Compute(int bar)
@@ -91,58 +90,48 @@ namespace NinjaTrader.NinjaScript.Indicators
                 up = Owner.High.GetValueAt(bar) - Owner.High.GetValueAt(bar - 1);
                 down = Owner.Low.GetValueAt(bar - 1) - Owner.Low.GetValueAt(bar);
             }
-            trueRange = Smooth(trueRange, TrueRange(bar), bar, period);
-            plusMove = Smooth(plusMove, up > down && up > 0 ? up : 0, bar, period);
-            minusMove = Smooth(minusMove, down > up && down > 0 ? down : 0, bar, period);
+            trueRange = Smooth(trueRange, TrueRange(bar), bar);
+            plusMove = Smooth(plusMove, up > down && up > 0 ? up : 0, bar);
+            minusMove = Smooth(minusMove, down > up && down > 0 ? down : 0, bar);
 
             double plusDi = trueRange > 0 ? 100 * plusMove / trueRange : 0;
             double minusDi = trueRange > 0 ? 100 * minusMove / trueRange : 0;
             double dx = plusDi + minusDi > 0 ? 100 * Math.Abs(plusDi - minusDi) / (plusDi + minusDi) : 0;
-            return Smooth(bar == 0 ? 0 : Previous(bar), dx, bar, period);
+            return Smooth(bar == 0 ? 0 : Previous(bar), dx, bar);
         }
     }
 
     /// <summary>
-    /// Exponential moving average with weight 2 / (period + 1), starting at the first input.
+    /// Exponential moving average with weight 2 / (Period + 1), starting at the first input.
     /// </summary>
     public class EMA : BuiltInIndicator
     {
-        private readonly Series<double> input;
-        private readonly double weight;
-
-        internal EMA(Indicator owner, Series<double> input, int period) : base(owner)
+        internal EMA(Indicator owner, Series<double> input, int period) : base(owner, input, period)
         {
-            this.input = input;
-            weight = 2.0 / (period + 1);
         }
 
         protected override double Compute(int bar)
         {
-            double value = input.GetValueAt(bar);
-            return bar == 0 ? value : Previous(bar) + weight * (value - Previous(bar));
+            double value = Input.GetValueAt(bar);
+            return bar == 0 ? value : Previous(bar) + 2.0 / (Period + 1) * (value - Previous(bar));
         }
     }
 
     /// <summary>
-    /// Simple moving average over the last period bars, or all bars while fewer exist.
+    /// Simple moving average over the last Period bars, or all bars while fewer exist.
     /// </summary>
     public class SMA : BuiltInIndicator
     {
-        private readonly Series<double> input;
-        private readonly int period;
-
-        internal SMA(Indicator owner, Series<double> input, int period) : base(owner)
+        internal SMA(Indicator owner, Series<double> input, int period) : base(owner, input, period)
         {
-            this.input = input;
-            this.period = period;
         }
 
         protected override double Compute(int bar)
         {
-            int count = Math.Min(period, bar + 1);
+            int count = Math.Min(Period, bar + 1);
             double sum = 0;
             for (int i = bar - count + 1; i <= bar; i++)
-                sum += input.GetValueAt(i);
+                sum += Input.GetValueAt(i);
             return sum / count;
         }
     }
@@ -153,23 +142,19 @@ namespace NinjaTrader.NinjaScript.Indicators
     /// </summary>
     public class RSI : BuiltInIndicator
     {
-        private readonly Series<double> input;
-        private readonly int period;
         private double gain, loss;
 
-        internal RSI(Indicator owner, Series<double> input, int period) : base(owner)
+        internal RSI(Indicator owner, Series<double> input, int period) : base(owner, input, period)
         {
-            this.input = input;
-            this.period = period;
         }
 
         protected override double Compute(int bar)
         {
             if (bar > 0)
             {
-                double change = input.GetValueAt(bar) - input.GetValueAt(bar - 1);
-                gain = Smooth(gain, Math.Max(0, change), bar - 1, period);
-                loss = Smooth(loss, Math.Max(0, -change), bar - 1, period);
+                double change = Input.GetValueAt(bar) - Input.GetValueAt(bar - 1);
+                gain = Smooth(gain, Math.Max(0, change), bar - 1);
+                loss = Smooth(loss, Math.Max(0, -change), bar - 1);
             }
             // 100 - 100 / (1 + gain / loss), written so that no loss gives 100.
             return gain + loss > 0 ? 100 * gain / (gain + loss) : 50;
@@ -177,28 +162,23 @@ namespace NinjaTrader.NinjaScript.Indicators
     }
 
     /// <summary>
-    /// Slope of the least-squares line through the last period inputs, per bar.
+    /// Slope of the least-squares line through the last Period inputs, per bar.
     /// </summary>
     public class LinRegSlope : BuiltInIndicator
     {
-        private readonly Series<double> input;
-        private readonly int period;
-
-        internal LinRegSlope(Indicator owner, Series<double> input, int period) : base(owner)
+        internal LinRegSlope(Indicator owner, Series<double> input, int period) : base(owner, input, period)
         {
-            this.input = input;
-            this.period = period;
         }
 
         protected override double Compute(int bar)
         {
-            int count = Math.Min(period, bar + 1);
+            int count = Math.Min(Period, bar + 1);
             if (count < 2)
                 return 0;
             double sumX = 0, sumY = 0, sumXY = 0, sumXX = 0;
             for (int x = 0; x < count; x++)
             {
-                double y = input.GetValueAt(bar - count + 1 + x);
+                double y = Input.GetValueAt(bar - count + 1 + x);
                 sumX += x;
                 sumY += y;
                 sumXY += x * y;
