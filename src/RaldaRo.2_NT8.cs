@@ -473,15 +473,19 @@ namespace NinjaTrader.NinjaScript.Indicators
             else if (!double.IsNaN(lastBid) && md.Price <= lastBid)
                 aggressor = -1;
 
-            tape.AddLast((md.Time, md.Price, md.Volume, aggressor));
+            // The tape is locked because OnRender reads it through GetBias on the chart's thread.
+            lock (tape)
+            {
+                tape.AddLast((md.Time, md.Price, md.Volume, aggressor));
 
-            // The window is measured in exchange print time, not wall-clock time. Prints older
-            // than TapeWindowSeconds before the newest print are dropped from the front, because
-            // the list is in arrival order.
-            var nowT = md.Time;
-            var cutoff = nowT.AddSeconds(-TapeWindowSeconds);
-            while (tape.Count > 0 && tape.First.Value.ts < cutoff)
-                tape.RemoveFirst();
+                // The window is measured in exchange print time, not wall-clock time. Prints older
+                // than TapeWindowSeconds before the newest print are dropped from the front,
+                // because the list is in arrival order.
+                var nowT = md.Time;
+                var cutoff = nowT.AddSeconds(-TapeWindowSeconds);
+                while (tape.Count > 0 && tape.First.Value.ts < cutoff)
+                    tape.RemoveFirst();
+            }
         }
 
         /// <summary>
@@ -497,10 +501,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                 return;
 
             // Rolling window of the last 100 bar volumes, used for average volume in the strength
-            // metric and the gauge glow.
-            volWindow.Enqueue(Volume[0]);
-            if (volWindow.Count > 100)
-                volWindow.Dequeue();
+            // metric and the gauge glow. It is locked because OnRender averages it on the chart's
+            // thread.
+            lock (volWindow)
+            {
+                volWindow.Enqueue(Volume[0]);
+                if (volWindow.Count > 100)
+                    volWindow.Dequeue();
+            }
 
             // Must run before the score because it sets trend, heatScore, printStrength and
             // volatility for this bar.
@@ -741,10 +749,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (State == State.Realtime && tape.Count > 0)
             {
                 long buyVol = 0, sellVol = 0;
-                foreach (var t in tape)
+                lock (tape)
                 {
-                    if (t.aggressor > 0) buyVol += t.size;
-                    else if (t.aggressor < 0) sellVol += t.size;
+                    foreach (var t in tape)
+                    {
+                        if (t.aggressor > 0) buyVol += t.size;
+                        else if (t.aggressor < 0) sellVol += t.size;
+                    }
                 }
                 // If every print in the window is unclassified, the denominator falls back to 1
                 // and the bias is 0.
@@ -1461,7 +1472,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // Volume pulse is this bar's volume over the window average, capped at 3. It widens
             // and brightens the glow.
-            double avgVol = volWindow.Count > 0 ? volWindow.Average() : Volume[0];
+            double avgVol;
+            lock (volWindow)
+                avgVol = volWindow.Count > 0 ? volWindow.Average() : Volume[0];
             double volPulse = Math.Min(3.0, (Volume[0]) / (avgVol + 1e-6));
 
             var nowT = DateTime.Now.TimeOfDay;
