@@ -1452,10 +1452,11 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             for (int j = 0; j < lines.Length; j++)
             {
+                using (var format = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize))
                 using (var layout = new SharpDX.DirectWrite.TextLayout(
                     NinjaTrader.Core.Globals.DirectWriteFactory,
                     lines[j],
-                    new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize),
+                    format,
                     w, lineH))
                 {
                     RenderTarget.DrawTextLayout(
@@ -1537,10 +1538,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 float pctVal = tickVal * 100f;
                 string labelStr = pctVal.ToString("0") + "%";
 
+                using (var format = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize - 2))
                 using (var tickLayout = new SharpDX.DirectWrite.TextLayout(
                         NinjaTrader.Core.Globals.DirectWriteFactory,
                         labelStr,
-                        new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize - 2),
+                        format,
                         50f, 50f))
                 {
                     RenderTarget.DrawTextLayout(
@@ -1639,10 +1641,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBear, confBarWidth, confBarHeight), cBrush);
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBear, confBarWidth * (float)lastBearPercent / 100f, confBarHeight), bearFill);
 
+                using (var format = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize))
                 using (var lbl = new SharpDX.DirectWrite.TextLayout(
                     NinjaTrader.Core.Globals.DirectWriteFactory,
                     "🐻 Bears",
-                    new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize),
+                    format,
                     confBarWidth, FontSize + 2))
                 {
                     float textY = confYBear + (confBarHeight - FontSize) / 2f;
@@ -1652,10 +1655,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBull, confBarWidth, confBarHeight), cBrush);
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBull, confBarWidth * (float)lastBullPercent / 100f, confBarHeight), bullFill);
 
+                using (var format = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize))
                 using (var lbl = new SharpDX.DirectWrite.TextLayout(
                     NinjaTrader.Core.Globals.DirectWriteFactory,
                     "🐂 Bulls",
-                    new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize),
+                    format,
                     confBarWidth, FontSize + 2))
                 {
                     float textY = confYBull + (confBarHeight - FontSize) / 2f;
@@ -1681,10 +1685,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                     var rectAlert = new SharpDX.RectangleF(alertX - 10, alertY - 5, 220, 30);
                     RenderTarget.FillRectangle(rectAlert, bgAlert);
 
+                    using (var format = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize + 2))
                     using (var layout = new SharpDX.DirectWrite.TextLayout(
                         NinjaTrader.Core.Globals.DirectWriteFactory,
                         flowAlert,
-                        new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize + 2),
+                        format,
                         220, 30))
                     {
                         RenderTarget.DrawTextLayout(new SharpDX.Vector2(alertX, alertY), layout, txtAlert);
