@@ -1073,6 +1073,13 @@ namespace NinjaTrader.NinjaScript.Indicators
                     zones.RemoveAt(i);
                 else if (Low[0] <= z.High && High[0] >= z.Low)
                     z.LastTouchedBar = CurrentBar;
+
+                // A removed zone takes its rectangle and label off the chart.
+                if (!zones.Contains(z))
+                {
+                    RemoveDrawObject(z.Tag);
+                    RemoveDrawObject(z.Tag + "_LBL");
+                }
             }
 
             // There must be enough bars behind the candidate pivot for High[center + offset].

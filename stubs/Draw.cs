@@ -1,5 +1,5 @@
 // Plain stand-in for the NinjaTrader 8 host: drawing on the chart. Drawn objects stay on their
-// owner by tag, and a tag drawn again replaces its object.
+// owner by tag until RemoveDrawObject takes them off, and a tag drawn again replaces its object.
 using System.Windows.Media;
 using NinjaTrader.NinjaScript.Indicators;
 

@@ -79,6 +79,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             RaisedAlerts.Add((id, priority, message));
         }
 
+        public void RemoveDrawObject(string tag) => DrawObjects.Remove(tag);
+
         public ATR ATR(int period) => BuiltIn(("ATR", period), () => new ATR(this, period));
         public ADX ADX(int period) => BuiltIn(("ADX", period), () => new ADX(this, period));
         public EMA EMA(int period) => EMA(Close, period);
