@@ -1457,13 +1457,15 @@ namespace NinjaTrader.NinjaScript.Indicators
             RenderTarget.FillRectangle(rect, bgBrush);
             RenderTarget.DrawRectangle(rect, borderBrush, 1f);
 
+            // One text format per font size serves every layout of the frame and is disposed when
+            // OnRender returns.
+            using var textFormat = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize);
             for (int j = 0; j < lines.Length; j++)
             {
-                using (var format = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize))
                 using (var layout = new SharpDX.DirectWrite.TextLayout(
                     NinjaTrader.Core.Globals.DirectWriteFactory,
                     lines[j],
-                    format,
+                    textFormat,
                     w, lineH))
                 {
                     RenderTarget.DrawTextLayout(
@@ -1527,6 +1529,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             float ticksTop = barHeight + 6f;
             float labelTopOffset = barHeight + 18f;
 
+            using var tickFormat = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize - 2);
             // Nine ticks from -100% to +100% in 25% steps. Tick i sits at (i × 0.25 + 1) / 2 of
             // the bar width.
             for (int i = -4; i <= 4; i++)
@@ -1545,11 +1548,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 float pctVal = tickVal * 100f;
                 string labelStr = pctVal.ToString("0") + "%";
 
-                using (var format = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize - 2))
                 using (var tickLayout = new SharpDX.DirectWrite.TextLayout(
                         NinjaTrader.Core.Globals.DirectWriteFactory,
                         labelStr,
-                        format,
+                        tickFormat,
                         50f, 50f))
                 {
                     RenderTarget.DrawTextLayout(
@@ -1648,11 +1650,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBear, confBarWidth, confBarHeight), cBrush);
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBear, confBarWidth * (float)lastBearPercent / 100f, confBarHeight), bearFill);
 
-                using (var format = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize))
                 using (var lbl = new SharpDX.DirectWrite.TextLayout(
                     NinjaTrader.Core.Globals.DirectWriteFactory,
                     "🐻 Bears",
-                    format,
+                    textFormat,
                     confBarWidth, FontSize + 2))
                 {
                     float textY = confYBear + (confBarHeight - FontSize) / 2f;
@@ -1662,11 +1663,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBull, confBarWidth, confBarHeight), cBrush);
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBull, confBarWidth * (float)lastBullPercent / 100f, confBarHeight), bullFill);
 
-                using (var format = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontSize))
                 using (var lbl = new SharpDX.DirectWrite.TextLayout(
                     NinjaTrader.Core.Globals.DirectWriteFactory,
                     "🐂 Bulls",
-                    format,
+                    textFormat,
                     confBarWidth, FontSize + 2))
                 {
                     float textY = confYBull + (confBarHeight - FontSize) / 2f;
