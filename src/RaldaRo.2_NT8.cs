@@ -536,21 +536,21 @@ namespace NinjaTrader.NinjaScript.Indicators
                 CandleOutlineBrush = Brushes.DarkRed;
             }
 
-            var (Bi, _) = GetBias();
+            var (rawBias, _) = GetBias();
             // After warm-up the index is always 1, so prev is last bar's smoothed bias.
             double prev = CurrentBar > 0 && biasSeries.Count > 0 ? biasSeries[Math.Min(CurrentBar - 1, 1)] : 0.0;
             // Exponential smoothing with weight 0.2 on the new reading. For example prev 0.50 and
             // raw 0.00 give 0.40.
-            double Bi_s = 0.8 * prev + 0.2 * Bi;
-            biasSeries[0] = Bi_s;
+            double smoothedBias = 0.8 * prev + 0.2 * rawBias;
+            biasSeries[0] = smoothedBias;
 
             // Fires when the raw bias has the opposite sign to last bar's smoothed bias and is
             // stronger than 0.25. The id includes the bar number, so each bar can raise its own
             // alert.
-            if (EnableAlerts && Math.Sign(Bi) != Math.Sign(prev) && Math.Abs(Bi) > 0.25)
+            if (EnableAlerts && Math.Sign(rawBias) != Math.Sign(prev) && Math.Abs(rawBias) > 0.25)
                 Alert("PRE_REV" + CurrentBar,
                     Priority.Medium,
-                    Bi > 0 ? "⚠\uFE0F Bullish exhaustion – possible reversal" :
+                    rawBias > 0 ? "⚠\uFE0F Bullish exhaustion – possible reversal" :
                              "⚠\uFE0F Bearish exhaustion – possible reversal",
                     "Alert2.wav",
                     5, Brushes.Black, Brushes.Yellow);
@@ -562,11 +562,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             zoneStrengthSeries[0] = 0.0;
             zoneTypeSeries[0] = 0;
 
-            int score = ComputeSignalScore(Bi_s);
+            int score = ComputeSignalScore(smoothedBias);
             entryScoreSeries[0] = score;
 
             if (UseZones)
-                UpdateZones(Bi_s);
+                UpdateZones(smoothedBias);
 
             bool inDemandNow = false;
             bool inSupplyNow = false;
@@ -620,8 +620,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             bool atrOk = atrVal >= atrReq;
             bool heatOk = heatScore >= heatReq;
-            bool biasLongOk = Bi_s > biasReq;
-            bool biasShortOk = Bi_s < -biasReq;
+            bool biasLongOk = smoothedBias > biasReq;
+            bool biasShortOk = smoothedBias < -biasReq;
             // With cooldown 3 and a signal at bar 100, the next signal can come at bar 103 at the
             // earliest.
             bool cooldownOk = CurrentBar >= (lastSignalBar + cooldown);
@@ -653,13 +653,13 @@ namespace NinjaTrader.NinjaScript.Indicators
                     // A signal outside a matching zone still passes if it beats the score floor by
                     // 15 and the bias is at least twice the requirement. For example, floor 50 and
                     // bias 0.07 need a score of 65 and a bias of 0.14.
-                    bool strongOverride = (score >= minScoreMod + 15) && (Math.Abs(Bi_s) >= biasReq * 2);
+                    bool strongOverride = (score >= minScoreMod + 15) && (Math.Abs(smoothedBias) >= biasReq * 2);
                     if (!inDemandNow && !strongOverride)
                         didLongNow = false;
                 }
                 if (didShortNow)
                 {
-                    bool strongOverride = (score >= minScoreMod + 15) && (Math.Abs(Bi_s) >= biasReq * 2);
+                    bool strongOverride = (score >= minScoreMod + 15) && (Math.Abs(smoothedBias) >= biasReq * 2);
                     if (!inSupplyNow && !strongOverride)
                         didShortNow = false;
                 }
@@ -684,7 +684,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 zoneTypeSeries[0] = bestSupplyType;
             }
 
-            string tapeStr = $"{(Bi_s >= 0 ? "+" : "")}{Bi_s:0.00}";
+            string tapeStr = $"{(smoothedBias >= 0 ? "+" : "")}{smoothedBias:0.00}";
             // Tags and alert ids include the bar number, so each signal bar gets its own drawing
             // and alert.
             string tag = (dir > 0 ? "BUY_" : "SELL_") + CurrentBar;
@@ -937,11 +937,11 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// volume ratio up to 20 and RSI up to 8, then scaled by heat and volatility, adjusted by
         /// filters and clamped.
         /// </summary>
-        private int ComputeSignalScore(double Bi)
+        private int ComputeSignalScore(double bias)
         {
             double emaFast = EMA(20)[0];
             double emaSlow = EMA(50)[0];
-            double r = RSI(14, 3)[0];
+            double rsi = RSI(14, 3)[0];
 
             double volSma20 = SMA(Volume, 20)[0];
             // Bar volume against its 20-bar average. With no average volume the ratio is taken as
@@ -959,7 +959,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // Bias thresholds are multiples of MinTapeBias. A setting of 0.01 or less falls back
             // to 0.05. For example, with 0.07 a bias of 0.14 or more scores 30.
             double tapeTh = MinTapeBias > 0.01 ? MinTapeBias : 0.05;
-            double aBias = Math.Abs(Bi);
+            double aBias = Math.Abs(bias);
 
             double biasScore = 0;
             if (aBias >= tapeTh * 2.0) biasScore = 30;
@@ -971,11 +971,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             double trendScore = 0;
             // Full trend points only when the bias sign agrees with the trend. A conflicting bias
             // gets 5.
-            if (trendAligned && Bi > 0)
+            if (trendAligned && bias > 0)
                 trendScore = trend.Contains("STRONG") ? 30 : 24;
-            else if (trendOpposite && Bi < 0)
+            else if (trendOpposite && bias < 0)
                 trendScore = trend.Contains("STRONG") ? 30 : 24;
-            else if ((trendAligned && Bi < 0) || (trendOpposite && Bi > 0))
+            else if ((trendAligned && bias < 0) || (trendOpposite && bias > 0))
                 trendScore = 5;
 
             double volCoreScore = 0;
@@ -991,12 +991,12 @@ namespace NinjaTrader.NinjaScript.Indicators
             else if (volRatio >= 0.9) volRatioScore = 8;
             else if (volRatio >= 0.6) volRatioScore = 4;
 
-            double atrAdj = 0;
-            if (r > 60 && Bi > 0) atrAdj = 8;
-            else if (r < 40 && Bi < 0) atrAdj = 8;
-            else if ((r > 55 && Bi > 0) || (r < 45 && Bi < 0)) atrAdj = 5;
+            double rsiAdj = 0;
+            if (rsi > 60 && bias > 0) rsiAdj = 8;
+            else if (rsi < 40 && bias < 0) rsiAdj = 8;
+            else if ((rsi > 55 && bias > 0) || (rsi < 45 && bias < 0)) rsiAdj = 5;
 
-            double raw = biasScore + trendScore + volCoreScore + volRatioScore + atrAdj;
+            double raw = biasScore + trendScore + volCoreScore + volRatioScore + rsiAdj;
 
             // Heat below 20 cuts the score by 20%. Heat of 85 or more is also trimmed, to 0.95.
             double heatFactor = 1.0;
@@ -1013,25 +1013,25 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             if (UseSessionFilter)
             {
-                if (sessionOutlook.Contains("BULL") && Bi < 0) raw -= 12;
-                if (sessionOutlook.Contains("BEAR") && Bi > 0) raw -= 12;
+                if (sessionOutlook.Contains("BULL") && bias < 0) raw -= 12;
+                if (sessionOutlook.Contains("BEAR") && bias > 0) raw -= 12;
             }
 
             // A bias against the prevailing structure loses another 15% on top of the trend-score
             // penalty.
-            if ((structUp || trendUp) && Bi < 0) raw *= 0.85;
-            if ((structDown || trendDown) && Bi > 0) raw *= 0.85;
+            if ((structUp || trendUp) && bias < 0) raw *= 0.85;
+            if ((structDown || trendDown) && bias > 0) raw *= 0.85;
 
             double bPrints = Math.Max(0, buyCount);
             double sPrints = Math.Max(0, sellCount);
             double denomFlow = bPrints + sPrints;
             if (denomFlow > 0)
             {
-                double bi = bPrints / denomFlow;
-                double bs = sPrints / denomFlow;
+                double buyShare = bPrints / denomFlow;
+                double sellShare = sPrints / denomFlow;
                 // Adds 6 when one side's share of prints beats the other by the threshold. For
                 // example, with 30%, 65% buys against 35% sells qualifies.
-                if ((bi >= (bs + FlowImbalanceThreshold / 100.0)) || (bs >= (bi + FlowImbalanceThreshold / 100.0)))
+                if ((buyShare >= (sellShare + FlowImbalanceThreshold / 100.0)) || (sellShare >= (buyShare + FlowImbalanceThreshold / 100.0)))
                     raw += 6;
             }
 
@@ -1044,7 +1044,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// Ages out, invalidates and touches existing zones, adds new ones from a confirmed pivot,
         /// then redraws all of them.
         /// </summary>
-        private void UpdateZones(double Bi)
+        private void UpdateZones(double bias)
         {
             if (CurrentBar < 30) return;
 
@@ -1129,7 +1129,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     // 89, before the trend and bias bonuses.
                     double score = (maxPre / atr * 40) + heatScore / 2 + printStrength * 3;
                     if (trend.Contains("UP")) score += 15;
-                    if (Bi > MinTapeBias) score += 10;
+                    if (bias > MinTapeBias) score += 10;
 
                     // No new zone is added within a quarter ATR of an existing one on the same
                     // side.
@@ -1171,7 +1171,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                     double score = (maxPre / atr * 40) + heatScore / 2 + printStrength * 3;
                     if (trend.Contains("DOWN")) score += 15;
-                    if (Bi < -MinTapeBias) score += 10;
+                    if (bias < -MinTapeBias) score += 10;
 
                     bool exists = zones.Any(z => !z.IsDemand && Math.Abs(z.High - zoneHigh) < atr * 0.25);
                     if (!exists)
