@@ -1111,23 +1111,23 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             if (isPivotLow && lookback > 0)
             {
-                double maxPre = 0;
+                double maxMove = 0;
                 for (int i = center - 1; i >= 0 && i >= center - lookback; i--)
                 {
                     double move = Close[i] - low;
-                    if (move > maxPre) maxPre = move;
+                    if (move > maxMove) maxMove = move;
                 }
 
                 // A pivot becomes a zone only if price moved at least 0.75 ATR away from it in the
                 // bars after. The zone is half an ATR tall, measured from the pivot extreme.
-                if (maxPre >= atr * 0.75)
+                if (maxMove >= atr * 0.75)
                 {
                     double zoneLow = low;
                     double zoneHigh = low + (atr * 0.5);
 
                     // For example, a 1.5 ATR move with heat 40 and strength 3 scores 60 + 20 + 9 =
                     // 89, before the trend and bias bonuses.
-                    double score = (maxPre / atr * 40) + heatScore / 2 + printStrength * 3;
+                    double score = (maxMove / atr * 40) + heatScore / 2 + printStrength * 3;
                     if (trend.Contains("UP")) score += 15;
                     if (bias > MinTapeBias) score += 10;
 
@@ -1138,17 +1138,17 @@ namespace NinjaTrader.NinjaScript.Indicators
                     {
                         // This is the absolute bar index of the pivot. The tag is built from it,
                         // so redrawing updates the same chart object.
-                        int barsAgo = CurrentBar - center;
+                        int pivotBar = CurrentBar - center;
                         int structType = trend.Contains("UP") ? 2 : 1;
                         zones.Add(new ZoneInfo
                         {
                             IsDemand = true,
                             Low = zoneLow,
                             High = zoneHigh,
-                            CreatedBar = barsAgo,
+                            CreatedBar = pivotBar,
                             LastTouchedBar = CurrentBar,
                             Score = score,
-                            Tag = "DMD_" + barsAgo,
+                            Tag = "DMD_" + pivotBar,
                             ZoneType = structType
                         });
                     }
@@ -1157,36 +1157,36 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             if (isPivotHigh && lookback > 0)
             {
-                double maxPre = 0;
+                double maxMove = 0;
                 for (int i = center - 1; i >= 0 && i >= center - lookback; i--)
                 {
                     double move = high - Close[i];
-                    if (move > maxPre) maxPre = move;
+                    if (move > maxMove) maxMove = move;
                 }
 
-                if (maxPre >= atr * 0.75)
+                if (maxMove >= atr * 0.75)
                 {
                     double zoneHigh = high;
                     double zoneLow = high - (atr * 0.5);
 
-                    double score = (maxPre / atr * 40) + heatScore / 2 + printStrength * 3;
+                    double score = (maxMove / atr * 40) + heatScore / 2 + printStrength * 3;
                     if (trend.Contains("DOWN")) score += 15;
                     if (bias < -MinTapeBias) score += 10;
 
                     bool exists = zones.Any(z => !z.IsDemand && Math.Abs(z.High - zoneHigh) < atr * 0.25);
                     if (!exists)
                     {
-                        int barsAgo = CurrentBar - center;
+                        int pivotBar = CurrentBar - center;
                         int structType = trend.Contains("DOWN") ? -2 : -1;
                         zones.Add(new ZoneInfo
                         {
                             IsDemand = false,
                             Low = zoneLow,
                             High = zoneHigh,
-                            CreatedBar = barsAgo,
+                            CreatedBar = pivotBar,
                             LastTouchedBar = CurrentBar,
                             Score = score,
-                            Tag = "SUP_" + barsAgo,
+                            Tag = "SUP_" + pivotBar,
                             ZoneType = structType
                         });
                     }
@@ -1199,14 +1199,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                 int startBarsAgo = CurrentBar - z.CreatedBar;
                 int endBarsAgo = 0;
 
-                Brush outlineClr = z.IsDemand ? Brushes.DimGray : Brushes.DimGray;
+                Brush outlineClr = Brushes.DimGray;
 
-                int alpha = 45;
+                byte alpha = 45;
                 byte R = (byte)(z.IsDemand ? 0 : 200);
                 byte G = (byte)(z.IsDemand ? 200 : 0);
-                byte B_ = 0;
+                byte B = 0;
 
-                var fill = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)alpha, R, G, B_));
+                var fill = new SolidColorBrush(System.Windows.Media.Color.FromArgb(alpha, R, G, B));
                 fill.Freeze();
 
                 Draw.Rectangle(this, z.Tag, false,
@@ -1217,7 +1217,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 string label = (z.IsDemand ? "Demand Zone ↑ " : "Support Zone↓ ") + (int)Math.Round(z.Score);
                 double labelY = z.IsDemand ? z.High + (2 * TickSize) : z.Low - (2 * TickSize);
                 Draw.Text(this, z.Tag + "_LBL", label, startBarsAgo, labelY,
-                    z.IsDemand ? Brushes.DimGray : Brushes.DimGray);
+                    Brushes.DimGray);
             }
         }
 
