@@ -141,11 +141,11 @@ namespace NinjaTrader.NinjaScript.Indicators
         private CheckBox gaugesCheck;
 
         /// <summary>
-        /// State of the breakout trend gate: _owTrend is +1, -1 or 0. _owPersistOk counts
+        /// State of the breakout trend gate: _owTrend is +1, -1 or 0. _owPersistCount counts
         /// consecutive breakout bars, positive for up and negative for down.
         /// </summary>
         private int _owTrend = 0;
-        private int _owPersistOk = 0;
+        private int _owPersistCount = 0;
         /// <summary>
         /// Starts high so the first flip is never held back by the cooldown.
         /// </summary>
@@ -1298,10 +1298,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 double atrNow = atr14[0];
                 // Auto cushion is 0.15 × ATR ticks, rounded and clamped to 2..6. For example, 20
                 // ticks gives 3.
-                double chopTicks = Math.Round(Math.Max(2.0, Math.Min(6.0, 0.15 * (atrNow / TickSize))));
+                double cushionTicks = Math.Round(Math.Max(2.0, Math.Min(6.0, 0.15 * (atrNow / TickSize))));
 
-                double atrSlow = atr3[0];
-                bool volOk = atrSlow >= OW_ATR_RATIO * atrNow;
+                double atrShort = atr3[0];
+                bool volOk = atrShort >= OW_ATR_RATIO * atrNow;
                 // The hold time is shorter when short-term ATR is at least 0.7 of ATR(14).
                 int holdBars = volOk ? 2 : 3;
 
@@ -1309,7 +1309,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 bool adxOk = adxVal >= OW_ADX_MIN;
                 int cdBars = adxOk ? 2 : 4;
 
-                _owTickTolEff = chopTicks;
+                _owTickTolEff = cushionTicks;
                 _owPersistEff = holdBars;
                 _owCooldownEff = cdBars;
             }
@@ -1323,15 +1323,15 @@ namespace NinjaTrader.NinjaScript.Indicators
             // The counter grows while the same-side condition holds, restarts from 1 when the side
             // changes, and returns to 0 on a bar with neither.
             if (upCond)
-                _owPersistOk = Math.Max(0, _owPersistOk) + 1;
+                _owPersistCount = Math.Max(0, _owPersistCount) + 1;
             else if (dnCond)
-                _owPersistOk = Math.Min(0, _owPersistOk) - 1;
+                _owPersistCount = Math.Min(0, _owPersistCount) - 1;
             else
-                _owPersistOk = 0;
+                _owPersistCount = 0;
 
             int flipTo = 0;
-            if (_owPersistOk >= _owPersistEff) flipTo = 1;
-            if (_owPersistOk <= -_owPersistEff) flipTo = -1;
+            if (_owPersistCount >= _owPersistEff) flipTo = 1;
+            if (_owPersistCount <= -_owPersistEff) flipTo = -1;
 
             // The gate is sticky. It changes only on a confirmed opposite breakout, never back to
             // 0.
@@ -1339,7 +1339,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 _owTrend = flipTo;
                 _owSinceFlip = 0;
-                _owPersistOk = 0;
+                _owPersistCount = 0;
 
                 // After a flip the opposite swing is reset to this bar, so the reverse breakout is
                 // measured from the flip bar.
