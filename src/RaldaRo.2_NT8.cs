@@ -89,14 +89,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             private void Init()
             {
                 initialized = true;
-                double Pi = 3.14159265358979323846;
                 double sqrt2 = Math.Sqrt(2);
                 double sqrt3 = Math.Sqrt(3);
 
                 if (poles == 2)
                 {
-                    a1 = Math.Exp(-sqrt2 * Pi / period);
-                    b1 = 2 * a1 * Math.Cos((sqrt2 * Pi) / period);
+                    a1 = Math.Exp(-sqrt2 * Math.PI / period);
+                    b1 = 2 * a1 * Math.Cos((sqrt2 * Math.PI) / period);
                     coeff2 = b1;
                     coeff3 = -(a1 * a1);
                     // coeff1 takes whatever the feedback terms leave, which gives unity gain at
@@ -105,8 +104,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
                 else
                 {
-                    a1 = Math.Exp(-Pi / period);
-                    b1 = 2 * a1 * Math.Cos((sqrt3 * Pi) / period);
+                    a1 = Math.Exp(-Math.PI / period);
+                    b1 = 2 * a1 * Math.Cos((sqrt3 * Math.PI) / period);
                     c1 = (a1 * a1);
                     coeff2 = b1 + c1;
                     coeff3 = -(c1 + b1 * c1);
@@ -481,8 +480,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // The window is measured in exchange print time, not wall-clock time. Prints older
                 // than TapeWindowSeconds before the newest print are dropped from the front,
                 // because the list is in arrival order.
-                var nowT = md.Time;
-                var cutoff = nowT.AddSeconds(-TapeWindowSeconds);
+                var cutoff = md.Time.AddSeconds(-TapeWindowSeconds);
                 while (tape.Count > 0 && tape.First.Value.ts < cutoff)
                     tape.RemoveFirst();
             }
@@ -518,10 +516,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             double ss35Value = ss35.Update(Close[0], IsFirstTickOfBar);
             ss50.Update(Close[0], IsFirstTickOfBar);
 
-            int ss9Trend = ss9.Trend;
-
             // Sets canTradeLong and canTradeShort. A signal needs the gate in its direction.
-            UpdateAutoTrendGate(ss35Value, ss9Trend);
+            UpdateAutoTrendGate(ss35Value, ss9.Trend);
 
             // Bars are coloured only while the gate points one way. With the gate at 0 the chart's
             // own colours stay.
@@ -780,7 +776,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             double atr = atr14[0];
             double diff = Math.Abs(Close[0] - Close[1]);
-            double tickDiff = diff / Math.Max(TickSize, TickSize);
+            double tickDiff = diff / TickSize;
             // Half the tick move from the last close, capped at 10. For example, 6 ticks gives 3.
             // It is then smoothed by a 3-bar EMA over the stored series.
             speed = Math.Min(10, tickDiff / 2.0);
@@ -848,7 +844,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             recommendation = bullishSetup && confidence >= 4.5 ? "LONG" :
                              bearishSetup && confidence >= 4.5 ? "SHORT" : "NEUTRAL";
 
-            string recoUpper = recommendation.ToUpperInvariant();
             // activityScore is only updated at the end of this method, so here it holds last bar's
             // value.
             string flameIndicator = (heatScore >= 70 || activityScore >= 7.0) ? "🔥" :
@@ -857,30 +852,29 @@ namespace NinjaTrader.NinjaScript.Indicators
             // The strong-trend band widens with ATR. At an ATR of 30 ticks it is 0.015 + 0.1 =
             // 0.115.
             double dynamicThreshold = 0.015 + (atr / (TickSize * 300));
-            double consolidationThreshold = -dynamicThreshold;
 
             bool strongUptrend = slopeScaled > dynamicThreshold && emaUp;
-            bool strongDowntrend = slopeScaled < consolidationThreshold && emaDown;
+            bool strongDowntrend = slopeScaled < -dynamicThreshold && emaDown;
             bool biasNeutral = Math.Abs(GetBias().bias) < 0.05;
 
-            if (strongUptrend && recoUpper.Contains("LONG"))
+            if (strongUptrend && recommendation.Contains("LONG"))
                 patternAnalysis = flameIndicator + " Bullish Flow";
-            else if (strongDowntrend && recoUpper.Contains("SHORT"))
+            else if (strongDowntrend && recommendation.Contains("SHORT"))
                 patternAnalysis = flameIndicator + " Bearish Flow";
             else if (!strongUptrend && !strongDowntrend)
             {
                 if (biasNeutral && Math.Abs(slopeScaled) < 0.01)
                     patternAnalysis = flameIndicator + " Consolidation Zone";
-                else if (recoUpper.Contains("LONG") && !strongUptrend)
+                else if (recommendation.Contains("LONG") && !strongUptrend)
                     patternAnalysis = flameIndicator + " Pullback Phase";
-                else if (recoUpper.Contains("SHORT") && !strongDowntrend)
+                else if (recommendation.Contains("SHORT") && !strongDowntrend)
                     patternAnalysis = flameIndicator + " Reversal Attempt";
                 else
                     patternAnalysis = flameIndicator + " Mixed / Neutral";
             }
-            else if (recoUpper.Contains("LONG") && strongDowntrend)
+            else if (recommendation.Contains("LONG") && strongDowntrend)
                 patternAnalysis = flameIndicator + " Reversal Attempt";
-            else if (recoUpper.Contains("SHORT") && strongUptrend)
+            else if (recommendation.Contains("SHORT") && strongUptrend)
                 patternAnalysis = flameIndicator + " Pullback Phase";
             else
                 patternAnalysis = flameIndicator + " Mixed / Neutral";
@@ -1363,9 +1357,9 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// Moves a fraction of the way to the target on each call. With 0.2, going from 50 toward
         /// 100 gives 60, then 68.
         /// </summary>
-        private double AnimateTowards(double current, double target, double speed = .2)
+        private double AnimateTowards(double current, double target, double rate = .2)
         {
-            return current + (target - current) * speed;
+            return current + (target - current) * rate;
         }
 
         private string DescribeSpeed(double val) => val < 1.5 ? "SLOW" : (val < 3.0 ? "MODERATE" : "FAST");
@@ -1485,10 +1479,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             double avgVol;
             lock (volWindow)
                 avgVol = volWindow.Count > 0 ? volWindow.Average() : Volume[0];
-            double volPulse = Math.Min(3.0, (Volume[0]) / (avgVol + 1e-6));
+            double volPulse = Math.Min(3.0, Volume[0] / (avgVol + 1e-6));
 
-            var nowT = DateTime.Now.TimeOfDay;
-            float seconds = (float)nowT.TotalSeconds;
+            float seconds = (float)DateTime.Now.TimeOfDay.TotalSeconds;
             // Alpha pulses between 0 and 1 on the wall clock, so it changes only when the chart
             // re-renders.
             float glowAlpha = (float)(0.5 + 0.5 * Math.Sin(seconds * 6.0));
@@ -1500,7 +1493,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(x - pad / 2f, baseY - pad / 2f, barWidth + pad, barHeight + pad), volGlowBrush);
             }
 
-            float biasClamped = (float)Math.Max(-1f, Math.Min(1f, (float)biasVal));
+            float biasClamped = Math.Max(-1f, Math.Min(1f, (float)biasVal));
 
             SharpDX.Color4 red = new SharpDX.Color4(0.9f, 0f, 0f, 1f);
             SharpDX.Color4 yellow = new SharpDX.Color4(1f, 0.7f, 0f, 1f);
@@ -1641,13 +1634,13 @@ namespace NinjaTrader.NinjaScript.Indicators
                 float confYBear = y0 - (confBarHeight + confSpacing + 40);
                 float confYBull = confYBear + confBarHeight + confSpacing;
 
-                var cBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, SharpDX.Color.DimGray);
-                var tBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, SharpDX.Color.LightSteelBlue);
+                var trackBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, SharpDX.Color.DimGray);
+                var labelBrush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, SharpDX.Color.LightSteelBlue);
 
                 var bullFill = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, bullConf);
                 var bearFill = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, bearConf);
 
-                RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBear, confBarWidth, confBarHeight), cBrush);
+                RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBear, confBarWidth, confBarHeight), trackBrush);
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBear, confBarWidth * (float)lastBearPercent / 100f, confBarHeight), bearFill);
 
                 using (var lbl = new SharpDX.DirectWrite.TextLayout(
@@ -1657,10 +1650,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                     confBarWidth, FontSize + 2))
                 {
                     float textY = confYBear + (confBarHeight - FontSize) / 2f;
-                    RenderTarget.DrawTextLayout(new SharpDX.Vector2(confX + 4f, textY), lbl, tBrush);
+                    RenderTarget.DrawTextLayout(new SharpDX.Vector2(confX + 4f, textY), lbl, labelBrush);
                 }
 
-                RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBull, confBarWidth, confBarHeight), cBrush);
+                RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBull, confBarWidth, confBarHeight), trackBrush);
                 RenderTarget.FillRectangle(new SharpDX.RectangleF(confX, confYBull, confBarWidth * (float)lastBullPercent / 100f, confBarHeight), bullFill);
 
                 using (var lbl = new SharpDX.DirectWrite.TextLayout(
@@ -1670,10 +1663,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                     confBarWidth, FontSize + 2))
                 {
                     float textY = confYBull + (confBarHeight - FontSize) / 2f;
-                    RenderTarget.DrawTextLayout(new SharpDX.Vector2(confX + 4f, textY), lbl, tBrush);
+                    RenderTarget.DrawTextLayout(new SharpDX.Vector2(confX + 4f, textY), lbl, labelBrush);
                 }
 
-                cBrush.Dispose(); tBrush.Dispose(); bullFill.Dispose(); bearFill.Dispose();
+                trackBrush.Dispose(); labelBrush.Dispose(); bullFill.Dispose(); bearFill.Dispose();
 
                 string flowAlert = "";
                 // This uses the same percentage threshold as the print-flow bonus, but here it is
@@ -1909,7 +1902,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             zoneStack.Children.Add(rowZones);
 
             var rowFlow = CreateLabeledRow("Flow Imbalance %");
-            flowImbSlider = new Slider { Minimum = 0, Maximum = 80, Value = (double)FlowImbalanceThreshold, TickFrequency = 5, IsSnapToTickEnabled = true, Width = 160 };
+            flowImbSlider = new Slider { Minimum = 0, Maximum = 80, Value = FlowImbalanceThreshold, TickFrequency = 5, IsSnapToTickEnabled = true, Width = 160 };
             flowImbValueText = new TextBlock { Text = FlowImbalanceThreshold.ToString() + "%", Foreground = Brushes.LightGray, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
             flowImbSlider.ValueChanged += (s, e) =>
             {
@@ -1927,13 +1920,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             var tapeGroup = CreateSection("Tape / Order Flow", out tapeStack);
 
             var rowQty = CreateLabeledRow("Min Print Qty");
-            tapeQtySlider = new Slider { Minimum = 1, Maximum = 100, Value = (double)TapeMinPrintQty, TickFrequency = 1, IsSnapToTickEnabled = true, Width = 160 };
+            tapeQtySlider = new Slider { Minimum = 1, Maximum = 100, Value = TapeMinPrintQty, TickFrequency = 1, IsSnapToTickEnabled = true, Width = 160 };
             tapeQtySlider.ValueChanged += (s, e) => TapeMinPrintQty = (int)Math.Round(e.NewValue);
             ((StackPanel)rowQty.Children[1]).Children.Add(tapeQtySlider);
             tapeStack.Children.Add(rowQty);
 
             var rowWin = CreateLabeledRow("Window (sec)");
-            tapeWindowSlider = new Slider { Minimum = 2, Maximum = 60, Value = (double)TapeWindowSeconds, TickFrequency = 2, IsSnapToTickEnabled = true, Width = 160 };
+            tapeWindowSlider = new Slider { Minimum = 2, Maximum = 60, Value = TapeWindowSeconds, TickFrequency = 2, IsSnapToTickEnabled = true, Width = 160 };
             tapeWindowSlider.ValueChanged += (s, e) => TapeWindowSeconds = (int)Math.Round(e.NewValue);
             ((StackPanel)rowWin.Children[1]).Children.Add(tapeWindowSlider);
             tapeStack.Children.Add(rowWin);
@@ -1950,19 +1943,19 @@ namespace NinjaTrader.NinjaScript.Indicators
             owStack.Children.Add(rowAutoOW);
 
             var rowCush = CreateLabeledRow("Breakout Cushion (ticks)");
-            breakoutCushionSlider = new Slider { Minimum = 0, Maximum = 20, Value = (double)ManualBreakoutCushionTicks, TickFrequency = 1, IsSnapToTickEnabled = true, Width = 160 };
+            breakoutCushionSlider = new Slider { Minimum = 0, Maximum = 20, Value = ManualBreakoutCushionTicks, TickFrequency = 1, IsSnapToTickEnabled = true, Width = 160 };
             breakoutCushionSlider.ValueChanged += (s, e) => ManualBreakoutCushionTicks = (int)Math.Round(e.NewValue);
             ((StackPanel)rowCush.Children[1]).Children.Add(breakoutCushionSlider);
             owStack.Children.Add(rowCush);
 
             var rowHold = CreateLabeledRow("Hold Bars After Breakout");
-            holdBarsSlider = new Slider { Minimum = 1, Maximum = 10, Value = (double)ManualHoldBarsAfterBreakout, TickFrequency = 1, IsSnapToTickEnabled = true, Width = 160 };
+            holdBarsSlider = new Slider { Minimum = 1, Maximum = 10, Value = ManualHoldBarsAfterBreakout, TickFrequency = 1, IsSnapToTickEnabled = true, Width = 160 };
             holdBarsSlider.ValueChanged += (s, e) => ManualHoldBarsAfterBreakout = (int)Math.Round(e.NewValue);
             ((StackPanel)rowHold.Children[1]).Children.Add(holdBarsSlider);
             owStack.Children.Add(rowHold);
 
             var rowCD = CreateLabeledRow("Cooldown After Flip");
-            cooldownFlipSlider = new Slider { Minimum = 0, Maximum = 10, Value = (double)ManualCooldownBarsAfterFlip, TickFrequency = 1, IsSnapToTickEnabled = true, Width = 160 };
+            cooldownFlipSlider = new Slider { Minimum = 0, Maximum = 10, Value = ManualCooldownBarsAfterFlip, TickFrequency = 1, IsSnapToTickEnabled = true, Width = 160 };
             cooldownFlipSlider.ValueChanged += (s, e) => ManualCooldownBarsAfterFlip = (int)Math.Round(e.NewValue);
             ((StackPanel)rowCD.Children[1]).Children.Add(cooldownFlipSlider);
             owStack.Children.Add(rowCD);
